@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Windows;
-using CellReport.Presenters;
 using CellReport.Presenters.Wpf;
 using CellReport.Core;
 using CellReport.Core.Contents;

@@ -1,13 +1,10 @@
 using CellReport.Core;
 using CellReport.Core.Contents;
-using CellReport.Editor.CodeEditor.Hightlighting;
 using CellReport.Editor.CodeEditor.XHelper;
 using CellReport.Editor.ViewModel;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Folding;
-using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using ICSharpCode.AvalonEdit.Indentation;
 using System;
 using System.Collections.Generic;
@@ -391,7 +388,7 @@ namespace CellReport.Editor.CodeEditor
                             break;
                         }
                     case "<":
-                        InvokeCompletionWindow(ProvidePossibleElementsAutocomplete(XmlParser.GetParentElementPath(TextEditor.Text)), XmlCompletionDataType.Element);
+                        InvokeCompletionWindow(ProvidePossibleElementsAutocomplete(XmlParser.GetParentElementPath(TextEditor.Text.Substring(0, TextEditor.CaretOffset))), XmlCompletionDataType.Element);
                         break;
                     case " ":
                         if (XmlParser.GetActiveAttributeName(TextEditor.Text, TextEditor.CaretOffset) == null)

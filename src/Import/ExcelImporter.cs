@@ -188,9 +188,9 @@ namespace CellReport.Editor.Import
                 }
             }
 
-            // A cell whose StyleID is 1 gets no cell style, and without content or a span it gets
+            // A cell whose StyleID is 0 gets no cell style, and without content or a span it gets
             // no cell at all.
-            if (excelCell.StyleID != 1)
+            if (excelCell.StyleID != 0)
             {
                 if (cell == null)
                     cell = manager.CreateCell(rowIndex, colIndex);

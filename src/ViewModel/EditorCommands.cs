@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using CellReport.Core;
 using CellReport.Core.Contents;
 using CellReport.Editor.Import;
-using CellReport.Editor.ViewModel.Files;
 using CellReport.Presenters.Wpf;
 using ICSharpCode.AvalonEdit.Document;
 using Microsoft.Win32;

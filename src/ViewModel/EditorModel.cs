@@ -1,7 +1,5 @@
-using CellReport.Model;
 using System.Collections.ObjectModel;
 using System.Windows.Controls;
-using CellReport.Control;
 using ICSharpCode.AvalonEdit;
 
 namespace CellReport.Editor.ViewModel
