@@ -93,7 +93,7 @@ namespace CellReport.Editor.ViewModel
                 case "PointToWPF":
                     // Font sizes arrive in points. System.Convert.ToSingle turns null into zero,
                     // so a null size converts as zero.
-                    return UnitsConverter.ConvertValue(System.Convert.ToSingle(value), GraphicsUnit.Point, GraphicsUnit.DeviceDependentPixel, 0F);
+                    return (double)UnitsConverter.ConvertValue(System.Convert.ToSingle(value), GraphicsUnit.Point, GraphicsUnit.DeviceDependentPixel, 0F);
                 case "DashStyle":
                     if(value == null) return null;
                     switch ((LineStyle)value)
@@ -115,7 +115,7 @@ namespace CellReport.Editor.ViewModel
                 default:
                     // Other sizes in the report model are in millimeters and become device pixels
                     // here.
-                    return UnitsConverter.ConvertValue(System.Convert.ToSingle(value), GraphicsUnit.Millimeter, GraphicsUnit.DeviceDependentPixel, 0F);                    
+                    return (double)UnitsConverter.ConvertValue(System.Convert.ToSingle(value), GraphicsUnit.Millimeter, GraphicsUnit.DeviceDependentPixel, 0F);                    
             }
         }        
 
