@@ -81,7 +81,7 @@ namespace CellReport.Core
 
     public abstract class BaseStyle
     {
-        private static readonly string[] Sides = { "Top", "Left", "Right", "Bottom" };
+        private static readonly string[] SideNames = { "Top", "Left", "Right", "Bottom" };
 
         public string ID { get; set; }
 
@@ -132,7 +132,7 @@ namespace CellReport.Core
             {
                 if (skip(sides[i]))
                     continue;
-                var side = new XElement(name, new XAttribute("Position", all ? "All" : Sides[i]));
+                var side = new XElement(name, new XAttribute("Position", all ? "All" : SideNames[i]));
                 write(side, sides[i]);
                 element.Add(side);
             }
@@ -145,7 +145,7 @@ namespace CellReport.Core
             {
                 var position = (string)side.Attribute("Position");
                 for (var i = 0; i < 4; i++)
-                    if (position == "All" || position == Sides[i])
+                    if (position == "All" || position == SideNames[i])
                         sides[i] = read(side);
             }
             return sides;
@@ -157,9 +157,12 @@ namespace CellReport.Core
         public static Border Empty { get; } = new Border(0, null, LineStyle.None);
     }
 
-    public class Borders
+    /// <summary>
+    /// Четыре стороны: верх, лево, право, низ
+    /// </summary>
+    public abstract class Sides<T>
     {
-        public Borders(Border top, Border left, Border right, Border bottom)
+        protected Sides(T top, T left, T right, T bottom)
         {
             Top = top;
             Left = left;
@@ -167,36 +170,33 @@ namespace CellReport.Core
             Bottom = bottom;
         }
 
-        public Border Top { get; }
-        public Border Left { get; }
-        public Border Right { get; }
-        public Border Bottom { get; }
+        public T Top { get; }
+        public T Left { get; }
+        public T Right { get; }
+        public T Bottom { get; }
+
+        internal T[] ToArray() => new[] { Top, Left, Right, Bottom };
     }
 
-    public class Paddings
+    public class Borders : Sides<Border>
     {
-        public Paddings(float all) : this(all, all, all, all)
+        public Borders(Border top, Border left, Border right, Border bottom) : base(top, left, right, bottom)
+        {
+        }
+    }
+
+    public class Paddings : Sides<float>
+    {
+        public Paddings(float all) : base(all, all, all, all)
         {
         }
 
-        private Paddings(float top, float left, float right, float bottom)
+        private Paddings(float[] sides) : base(sides[0], sides[1], sides[2], sides[3])
         {
-            Top = top;
-            Left = left;
-            Right = right;
-            Bottom = bottom;
         }
 
-        public float Top { get; }
-        public float Left { get; }
-        public float Right { get; }
-        public float Bottom { get; }
-
-        internal static Paddings Read(XElement element)
-        {
-            var sides = BaseStyle.ReadSides(element, "Padding", 0f, p => (float?)p.Attribute("Value") ?? 0);
-            return new Paddings(sides[0], sides[1], sides[2], sides[3]);
-        }
+        internal static Paddings Read(XElement element) =>
+            new Paddings(BaseStyle.ReadSides(element, "Padding", 0f, p => (float?)p.Attribute("Value") ?? 0));
     }
 
     public class CellStyle : BaseStyle
@@ -215,13 +215,13 @@ namespace CellReport.Core
         protected override void Write(XElement element)
         {
             element.SetAttributeValue("Color", Color);
-            WriteSides(element, "Border", new[] { Borders.Top, Borders.Left, Borders.Right, Borders.Bottom }, b => b.Style == LineStyle.None, (e, b) =>
+            WriteSides(element, "Border", Borders.ToArray(), b => b.Style == LineStyle.None, (e, b) =>
             {
                 e.SetAttributeValue("Style", b.Style);
                 e.SetAttributeValue("Color", b.Color);
                 e.SetAttributeValue("Weight", b.Weight);
             });
-            WriteSides(element, "Padding", new[] { Paddings.Top, Paddings.Left, Paddings.Right, Paddings.Bottom }, p => false, (e, p) => e.SetAttributeValue("Value", p));
+            WriteSides(element, "Padding", Paddings.ToArray(), p => false, (e, p) => e.SetAttributeValue("Value", p));
         }
 
         internal static CellStyle Read(XElement element)
