@@ -204,6 +204,7 @@ namespace CellReport.Core
         /// </summary>
         private void Shift(bool rows, int index, int removed, int inserted, bool changeSections)
         {
+            EnsureSize(rows ? index - 1 : -1, rows ? -1 : index - 1);
             var sizes = rows ? _rowHeights : _columnWidths;
             sizes.RemoveRange(index, removed);
             sizes.InsertRange(index, Enumerable.Repeat(rows ? RowHeight : ColumnWidth, inserted));
@@ -223,18 +224,22 @@ namespace CellReport.Core
             var cells = new Dictionary<CellLocation, Cell>();
             foreach (var cell in _cells.Values)
             {
+                // объединённая ячейка, у которой убрана часть строк (колонок), начинается с первой оставшейся
                 var start = MapStart(rows ? cell.Location.Row : cell.Location.Column);
                 if (start < 0)
+                    start = index;
+                var end = MapEnd(rows ? cell.Location.Row + cell.Span.RowSpan : cell.Location.Column + cell.Span.ColSpan);
+                if (end < start)
                     continue;
                 var span = cell.Span;
                 if (rows)
                 {
-                    span.RowSpan = MapEnd(cell.Location.Row + span.RowSpan) - start;
+                    span.RowSpan = end - start;
                     cell.Place(new CellLocation(start, cell.Location.Column), span);
                 }
                 else
                 {
-                    span.ColSpan = MapEnd(cell.Location.Column + span.ColSpan) - start;
+                    span.ColSpan = end - start;
                     cell.Place(new CellLocation(cell.Location.Row, start), span);
                 }
                 cells[cell.Location] = cell;
@@ -242,6 +247,7 @@ namespace CellReport.Core
             _cells = cells;
 
             if (changeSections)
+            {
                 foreach (var section in _sections)
                 {
                     if (rows)
@@ -255,6 +261,9 @@ namespace CellReport.Core
                         section.Left = MapStart(section.Left) >= 0 ? MapStart(section.Left) : index;
                     }
                 }
+                // секция, все строки (колонки) которой убраны, убирается с ними
+                _sections.RemoveAll(s => rows ? s.Bottom < s.Top : s.Right < s.Left);
+            }
 
             RaiseChanged(this, rows ? nameof(RowsCount) : nameof(ColumnsCount));
         }
@@ -275,7 +284,11 @@ namespace CellReport.Core
             RaiseChanged(this, "Styles");
         }
 
-        public IEnumerable<BaseStyle> GetStyles() => _styles.Concat(_externalStyles.SelectMany(e => e.Styles)).ToList();
+        /// <summary>
+        /// Свои стили и стили внешних файлов, кроме тех, что заменены своим стилем того же типа с тем же ID
+        /// </summary>
+        public IEnumerable<BaseStyle> GetStyles() => _styles.Concat(_externalStyles.SelectMany(e => e.Styles)
+            .Where(e => !_styles.Any(s => s.GetType() == e.GetType() && s.ID == e.ID))).ToList();
 
         internal IEnumerable<BaseStyle> OwnStyles => _styles;
 

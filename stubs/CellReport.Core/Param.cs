@@ -50,7 +50,9 @@ namespace CellReport.Core
         private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
         {
             field = value;
-            _manager?.RaiseChanged(this, name);
+            // пока параметр не добавлен в контент (AddParam), его изменения не объявляются
+            if (Content != null && Content.GetParams().Contains(this))
+                _manager?.RaiseChanged(this, name);
         }
 
         internal XElement Serialize()

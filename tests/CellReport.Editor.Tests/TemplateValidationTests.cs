@@ -53,7 +53,7 @@ namespace CellReport.Editor.Tests
             Assert.Empty(SchemaFile.Validate(xml));
             var loaded = new CellTemplate();
             loaded.LoadFromXml(xml);
-            Assert.Equal(new[] { "Рамка", "Текст", "Число", "Дата", "Рамка", "Заголовок", "Сумма", "Дата" }, loaded.Manager.GetStyles().Select(s => s.ID));
+            Assert.Equal(new[] { "Рамка", "Текст", "Число", "Дата", "Заголовок", "Сумма" }, loaded.Manager.GetStyles().Select(s => s.ID));
         }
 
         [Fact]

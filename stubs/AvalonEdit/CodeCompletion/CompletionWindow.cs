@@ -110,7 +110,7 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
             e.Handled = true;
         }
 
-        /// <summary>Follows the text typed since the window opened: selects the first item starting with it, closes when the caret leaves it.</summary>
+        /// <summary>Follows the text typed since the window opened: selects the first item starting with it, closes when the caret leaves it or no item starts with it.</summary>
         private void CaretOnPositionChanged(object sender, EventArgs e)
         {
             var caret = _textArea.Caret.Offset;
@@ -126,6 +126,10 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
             {
                 CompletionList.SelectedItem = match;
                 CompletionList.ScrollIntoView(match);
+            }
+            else
+            {
+                Close();
             }
         }
 

@@ -46,9 +46,10 @@ namespace CellReport.Presenters.Wpf
             get => _currentCell;
             set
             {
-                StartSelection = value;
-                EndSelection = value;
                 Set(ref _currentCell, value);
+                StartSelection = value;
+                _endSelection = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EndSelection)));
                 MarkSelection();
             }
         }
@@ -113,6 +114,12 @@ namespace CellReport.Presenters.Wpf
         {
             if (_updateLevel > 0 || Manager == null)
                 return;
+            if (Scale <= 0)
+            {
+                _container.Children.Clear();
+                _boxes.Clear();
+                return;
+            }
 
             _container.Children.Clear();
             _boxes.Clear();
@@ -242,6 +249,11 @@ namespace CellReport.Presenters.Wpf
                     && (ContentText.Get(cell.Content)?.IndexOf(text.Text, StringComparison.CurrentCultureIgnoreCase) ?? -1) >= 0)
                 {
                     CurrentCell = cell.Location;
+                    if (_boxes.TryGetValue(cell.Location, out var box))
+                    {
+                        _container.UpdateLayout();
+                        box.BringIntoView();
+                    }
                     return;
                 }
             }
