@@ -65,7 +65,7 @@ namespace CellReport.Editor.CodeEditor
                         EditorModel.CodeErrors.Clear();
                         try
                         {
-                            XDocument document = XDocument.Parse(TextEditor.Text);
+                            XDocument document = XDocument.Parse(TextEditor.Text, LoadOptions.SetLineInfo);
                             bool Errors = false;
                             document.Validate(schemas, (o, eventArgs) =>
                             {

@@ -39,6 +39,7 @@ namespace CellReport.Editor.ViewModel
             "create",
             () =>
             {
+                EditorModel.DesignerTab.IsSelected = true;
                 EditorModel.State.FileName = null;
                 var manager = new CellManager();
                 manager.AddExternalStyle(new ExternalStyle("file://DefaultStyles.xml"));
@@ -261,6 +262,7 @@ namespace CellReport.Editor.ViewModel
                         Column = EditorModel.State.Presenter.CurrentCell.Column
                     };
                 }
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
             IsDefaultEnabled
@@ -293,6 +295,7 @@ namespace CellReport.Editor.ViewModel
                     };
                 
                 }
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
 
             EditorModel.State.EndUpdate();
         },
@@ -308,6 +311,7 @@ namespace CellReport.Editor.ViewModel
             {
                 EditorModel.State.BeginUpdate();
                 EditorModel.State.Presenter.Manager.InsertRows(EditorModel.State.Presenter.CurrentCell.Row, 1, AskAboutSections());
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
             IsDefaultEnabled
@@ -317,6 +321,7 @@ namespace CellReport.Editor.ViewModel
             {
                 EditorModel.State.BeginUpdate();
                 EditorModel.State.Presenter.Manager.InsertRows(EditorModel.State.Presenter.CurrentCell.Row + 1, 1, AskAboutSections());
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
             IsDefaultEnabled
@@ -326,6 +331,7 @@ namespace CellReport.Editor.ViewModel
             {
                 EditorModel.State.BeginUpdate();
                 EditorModel.State.Presenter.Manager.InsertColumns(EditorModel.State.Presenter.CurrentCell.Column, 1, AskAboutSections());
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
             IsDefaultEnabled
@@ -335,6 +341,7 @@ namespace CellReport.Editor.ViewModel
             {
                 EditorModel.State.BeginUpdate();
                 EditorModel.State.Presenter.Manager.InsertColumns(EditorModel.State.Presenter.CurrentCell.Column + 1, 1, AskAboutSections());
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
             IsDefaultEnabled
@@ -586,6 +593,7 @@ namespace CellReport.Editor.ViewModel
                         currentCell.Span = new CellSpan();
                     }
                 }
+                EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
             () => IsDefaultEnabled()

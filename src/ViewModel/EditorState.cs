@@ -510,7 +510,7 @@ namespace CellReport.Editor.ViewModel
                 var content = GetBaseContent<TextBasedContent>(Manager?.GetCell(CurrentCell));
                 if (content != null)
                 {
-                    var sizeParem = ContentParams?.FirstOrDefault(p => p.Target == "Style.Font.Size");
+                    var sizeParem = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Size");
                     if (value == "" || value == Convert.ToInt32(((TextContentStyle)content.GetStyle()).Font.Size).ToString())
                     {
                         if (sizeParem != null)
@@ -571,7 +571,7 @@ namespace CellReport.Editor.ViewModel
                 var content = GetBaseContent<TextBasedContent>(Manager?.GetCell(CurrentCell));
                 if (content != null)
                 {
-                    var familyParem = ContentParams?.FirstOrDefault(p => p.Target == "Style.Font.Family");
+                    var familyParem = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Family");
                     if (value == "" || value == ((TextContentStyle)content.GetStyle()).Font.Family)
                     {
                         if (familyParem != null)
@@ -704,7 +704,7 @@ namespace CellReport.Editor.ViewModel
                 Manager?.GetCell(CurrentCell));
             if (content != null)
             {
-                var styleParam = ContentParams?.FirstOrDefault(p => p.Target == "Style.Font.Style");
+                var styleParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Style");
                 if (value == ((TextContentStyle)content.GetStyle()).Font.Style.HasFlag(part))
                 {
                     if (styleParam != null)
@@ -754,7 +754,7 @@ namespace CellReport.Editor.ViewModel
                         };
                         styleParam.Value = ((TextContentStyle)content.GetStyle()).Font.Style == FontStyle.Regular ?
                             ((TextContentStyle)content.GetStyle()).Font.Style.ToString() :
-                            string.Format("{0},{1}", nameof(FontStyle.Regular), ((TextContentStyle)content.GetStyle()).Font.Style);
+                            string.Format("{0},{1}", nameof(FontStyle.Regular), ((TextContentStyle)content.GetStyle()).Font.Style.ToString().Replace(" ", ""));
                         if (value)
                         {
                             styleParam.Value = styleParam.Value + "," + name;
@@ -967,7 +967,7 @@ namespace CellReport.Editor.ViewModel
                 Manager?.GetCell(CurrentCell));
             if (content != null)
             {
-                var styleParam = ContentParams?.FirstOrDefault(p => p.Target == "Style.VAlignment");
+                var styleParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.VAlignment");
                 if (((TextContentStyle)content.GetStyle()).VAlignment == alignment == value)
                 {
                     if (styleParam != null)
@@ -1017,7 +1017,7 @@ namespace CellReport.Editor.ViewModel
                 Manager?.GetCell(CurrentCell));
             if (content != null)
             {
-                var styleParam = ContentParams?.FirstOrDefault(p => p.Target == "Style.HAlignment");
+                var styleParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.HAlignment");
                 if (((TextContentStyle)content.GetStyle()).HAlignment == alignment == value)
                 {
                     if (styleParam != null)

@@ -18,6 +18,8 @@ namespace CellReport.Editor.Tests
         [InlineData("<Template>\n  <Styles>\n    <TextContentStyle ID=\"a\">\n      ", "Font Alignment")]
         [InlineData("<Template><Row Index=\"0\"><Cell Index=\"0\"><CollectionContent>",
             "TextContent DecimalContent DateTimeContent BarCodeContent ImageContent ActionContent CollectionContent Param")]
+        [InlineData("<Template><Row Index=\"0\"><Cell Index=\"0\"><CollectionContent><CollectionContent>",
+            "TextContent DecimalContent DateTimeContent BarCodeContent ImageContent ActionContent CollectionContent Param")]
         public void ElementsOfferedAreTheChildrenOfTheElementOpenAtTheCaret(string textBeforeCaret, string expected)
         {
             var path = XmlParser.GetParentElementPath(textBeforeCaret);

@@ -3,8 +3,9 @@
  * knows its child elements and attributes and a key "//Root/Child/..." to find it by the path of
  * the elements open at the caret. The compiled content of a complex type already holds nested
  * sequences, choices, groups and the content of an extended base type; element references are
- * looked up among the global elements. An element that already appears above itself on the path
- * is listed with its attributes but not expanded again, so a recursive schema stays finite.
+ * looked up among the global elements. An element that already appears RecursionDepth times above
+ * itself on the path is listed with its attributes but not expanded again, so a recursive schema
+ * stays finite and still offers completion at the depth a hand-written template nests it.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +40,11 @@ namespace CellReport.Editor.CodeEditor.XHelper
 
     public static class XsdParser
     {
+        /// <summary>
+        /// Сколько раз элемент раскрывается внутри самого себя (CollectionContent в CollectionContent)
+        /// </summary>
+        private const int RecursionDepth = 5;
+
         #region ========  Methods  ========
 
         public static List<XsdElementInformation> AnalyseSchema(XmlSchemaSet schemaSet)
@@ -79,7 +85,7 @@ namespace CellReport.Editor.CodeEditor.XHelper
                     });
                 }
 
-                if (!ancestors.Contains(info.Name))
+                if (ancestors.Count(a => a == info.Name) < RecursionDepth)
                 {
                     ancestors.Add(info.Name);
                     foreach (var child in GetChildElements(complexType.ContentTypeParticle))
