@@ -114,15 +114,11 @@ namespace CellReport.Presenters.Wpf
         {
             if (_updateLevel > 0 || Manager == null)
                 return;
-            if (Scale <= 0)
-            {
-                _container.Children.Clear();
-                _boxes.Clear();
-                return;
-            }
 
             _container.Children.Clear();
             _boxes.Clear();
+            if (Scale <= 0)
+                return;
             var left = Offsets(Manager.ColumnsCount, Manager.GetColumnWidth);
             var top = Offsets(Manager.RowsCount, Manager.GetRowHeight);
             for (var row = 0; row < Manager.RowsCount; row++)
