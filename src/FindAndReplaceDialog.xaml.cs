@@ -89,7 +89,7 @@ namespace CellReport.Editor
             }
 
             _editor.Select(index, find.Length);
-            var line = text.Substring(0, index).Split('\n').Length - 1;
+            var line = _editor.Document.GetLineByOffset(index).LineNumber - 1;
             _editor.ScrollToVerticalOffset(Math.Max(0, line - 5) * _editor.TextArea.TextView.DefaultLineHeight);
             return true;
         }
@@ -103,8 +103,7 @@ namespace CellReport.Editor
         {
             if (HasMatch())
             {
-                _editor.Document.Remove(_matchStart, FindText.Text.Length);
-                _editor.Document.Insert(_matchStart, ReplaceText.Text);
+                _editor.Document.Replace(_matchStart, FindText.Text.Length, ReplaceText.Text);
                 _editor.CaretOffset = _matchStart + ReplaceText.Text.Length;
                 _matchStart = -1;
             }
@@ -124,8 +123,7 @@ namespace CellReport.Editor
             var index = _editor.Text.IndexOf(find, 0, Comparison);
             while (index >= 0)
             {
-                _editor.Document.Remove(index, find.Length);
-                _editor.Document.Insert(index, ReplaceText.Text);
+                _editor.Document.Replace(index, find.Length, ReplaceText.Text);
                 count++;
                 index = _editor.Text.IndexOf(find, index + ReplaceText.Text.Length, Comparison);
             }

@@ -46,8 +46,7 @@ namespace CellReport.Editor.CodeEditor
         public void Complete(TextArea textArea, ISegment completionSegment, EventArgs insertionRequestEventArgs)
         {
             string insertion = Type == XmlCompletionDataType.Attribute ? $"{Text}=\"\"" : Text;
-            textArea.Document.Remove(completionSegment.Offset, completionSegment.Length);
-            textArea.Document.Insert(completionSegment.Offset, insertion);
+            textArea.Document.Replace(completionSegment.Offset, completionSegment.Length, insertion);
             textArea.Caret.Offset = completionSegment.Offset + insertion.Length - (Type == XmlCompletionDataType.Attribute ? 1 : 0);
         }
 

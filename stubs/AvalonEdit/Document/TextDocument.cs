@@ -69,13 +69,13 @@ namespace ICSharpCode.AvalonEdit.Document
             return line;
         }
 
-        internal DocumentLine GetLineByOffset(int offset)
+        public DocumentLine GetLineByOffset(int offset)
         {
             return FindLine(l => offset <= l.EndOffset);
         }
 
         /// <summary>Replaces a span through the TextBox selection, so the change is undoable, and keeps the caret in place.</summary>
-        internal void Replace(int offset, int length, string text)
+        public void Replace(int offset, int length, string text)
         {
             var text0 = _textBox.Text;
             if (offset < 0 || length < 0 || offset + length > text0.Length)

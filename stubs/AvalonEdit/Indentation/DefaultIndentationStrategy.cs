@@ -24,8 +24,7 @@ namespace ICSharpCode.AvalonEdit.Indentation
             var current = WhitespaceLength(text, line);
             if (text.Substring(line.Offset, current) != indent)
             {
-                document.Remove(line.Offset, current);
-                document.Insert(line.Offset, indent);
+                document.Replace(line.Offset, current, indent);
             }
         }
 
