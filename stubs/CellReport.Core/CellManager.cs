@@ -212,6 +212,8 @@ namespace CellReport.Core
             // позиция после сдвига; для убранной позиции начало пропадает (-1), конец встаёт перед index
             int MapStart(int p) => p < index ? p : p >= index + removed ? p - removed + inserted : -1;
             int MapEnd(int p) => p < index ? p : p >= index + removed ? p - removed + inserted : index - 1;
+            // начало диапазона после сдвига: у убранного начала - первая оставшаяся позиция
+            int MapFirst(int p) => MapStart(p) >= 0 ? MapStart(p) : index;
 
             if (rows)
                 _autoFitRows = new HashSet<int>(_autoFitRows.Select(MapStart).Where(r => r >= 0));
@@ -225,9 +227,7 @@ namespace CellReport.Core
             foreach (var cell in _cells.Values)
             {
                 // объединённая ячейка, у которой убрана часть строк (колонок), начинается с первой оставшейся
-                var start = MapStart(rows ? cell.Location.Row : cell.Location.Column);
-                if (start < 0)
-                    start = index;
+                var start = MapFirst(rows ? cell.Location.Row : cell.Location.Column);
                 var end = MapEnd(rows ? cell.Location.Row + cell.Span.RowSpan : cell.Location.Column + cell.Span.ColSpan);
                 if (end < start)
                     continue;
@@ -253,12 +253,12 @@ namespace CellReport.Core
                     if (rows)
                     {
                         section.Bottom = MapEnd(section.Bottom);
-                        section.Top = MapStart(section.Top) >= 0 ? MapStart(section.Top) : index;
+                        section.Top = MapFirst(section.Top);
                     }
                     else
                     {
                         section.Right = MapEnd(section.Right);
-                        section.Left = MapStart(section.Left) >= 0 ? MapStart(section.Left) : index;
+                        section.Left = MapFirst(section.Left);
                     }
                 }
                 // секция, все строки (колонки) которой убраны, убирается с ними
@@ -279,7 +279,7 @@ namespace CellReport.Core
         /// </summary>
         public void ReplaceStyle(BaseStyle style)
         {
-            _styles.RemoveAll(s => s.GetType() == style.GetType() && s.ID == style.ID);
+            _styles.RemoveAll(s => SameStyle(s, style));
             _styles.Add(style);
             RaiseChanged(this, "Styles");
         }
@@ -288,7 +288,12 @@ namespace CellReport.Core
         /// Свои стили и стили внешних файлов, кроме тех, что заменены своим стилем того же типа с тем же ID
         /// </summary>
         public IEnumerable<BaseStyle> GetStyles() => _styles.Concat(_externalStyles.SelectMany(e => e.Styles)
-            .Where(e => !_styles.Any(s => s.GetType() == e.GetType() && s.ID == e.ID))).ToList();
+            .Where(e => !_styles.Any(s => SameStyle(s, e)))).ToList();
+
+        /// <summary>
+        /// Стиль знают по типу и ID вместе
+        /// </summary>
+        private static bool SameStyle(BaseStyle a, BaseStyle b) => a.GetType() == b.GetType() && a.ID == b.ID;
 
         internal IEnumerable<BaseStyle> OwnStyles => _styles;
 
