@@ -191,9 +191,12 @@ namespace CellReport.Editor.CodeEditor.XHelper
             return open;
         }
 
-        private static Tag GetActiveStartTag(string text, int offset)
+        /// <summary>
+        /// The start tag unfinished at offset, or null; open gets the names of the elements open before it.
+        /// </summary>
+        private static Tag GetActiveStartTag(string text, int offset, out List<string> open)
         {
-            Scan(text, offset, out Tag active);
+            open = Scan(text, offset, out Tag active);
             return active != null && active.Kind == TagKind.Start && active.Name.Length > 0 ? active : null;
         }
 
@@ -221,8 +224,8 @@ namespace CellReport.Editor.CodeEditor.XHelper
         /// </summary>
         public static XmlElementInformation GetActiveElementStartPath(string text, int offset)
         {
-            var open = Scan(text, offset, out Tag active);
-            if (active == null || active.Kind != TagKind.Start || active.Name.Length == 0)
+            var active = GetActiveStartTag(text, offset, out var open);
+            if (active == null)
             {
                 return null;
             }
@@ -235,7 +238,7 @@ namespace CellReport.Editor.CodeEditor.XHelper
         /// </summary>
         public static string GetActiveAttributeName(string text, int offset)
         {
-            return GetActiveStartTag(text, offset)?.QuotedAttribute;
+            return GetActiveStartTag(text, offset, out _)?.QuotedAttribute;
         }
 
         /// <summary>
@@ -243,7 +246,7 @@ namespace CellReport.Editor.CodeEditor.XHelper
         /// </summary>
         public static string GetActiveElementText(string text, int offset)
         {
-            var tag = GetActiveStartTag(text, offset);
+            var tag = GetActiveStartTag(text, offset, out _);
             return tag == null ? null : text.Substring(tag.Start, System.Math.Min(offset, text.Length) - tag.Start);
         }
 
@@ -257,7 +260,7 @@ namespace CellReport.Editor.CodeEditor.XHelper
             {
                 return null;
             }
-            var tag = GetActiveStartTag(text, offset);
+            var tag = GetActiveStartTag(text, offset, out _);
             if (tag == null || tag.QuotedAttribute != null || (text[offset] == '>' && text[offset - 1] == '/'))
             {
                 return null;
