@@ -47,7 +47,7 @@ namespace CellReport.Presenters.Wpf
             set
             {
                 Set(ref _currentCell, value);
-                StartSelection = value;
+                Set(ref _startSelection, value, nameof(StartSelection));
                 _endSelection = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EndSelection)));
                 MarkSelection();
