@@ -21,9 +21,8 @@ namespace CellReport.Editor.Import
     public static class ExcelImporter
     {
         /// <summary>
-        /// Every exception is swallowed. A failure before any sheet is processed returns null, and
-        /// so does a workbook with no worksheets. A failure after the grid is created returns the
-        /// partly filled manager.
+        /// Every exception is swallowed and returns null, so a partly filled grid is never given
+        /// out. A workbook with no worksheets returns null as well.
         /// </summary>
         public static CellManager Import(string fileName)
         {
@@ -66,6 +65,7 @@ namespace CellReport.Editor.Import
             }
             catch (Exception)
             {
+                manager = null;
             }
             return manager;
         }

@@ -102,9 +102,20 @@ namespace CellReport.Editor.Tests
         }
 
         [Fact]
-        public void ImportOfAFileThatIsNotAWorkbookGivesNull()
+        public void ImportThatFailsGivesNull()
         {
             File.WriteAllText(_fileName, "не книга");
+
+            Assert.Null(ExcelImporter.Import(_fileName));
+
+            File.Delete(_fileName);
+            using (var package = new ExcelPackage(new FileInfo(_fileName)))
+            {
+                var sheet = package.Workbook.Worksheets.Add("Числа");
+                sheet.Cells[1, 1].Value = "Итого";
+                sheet.Cells[1, 2].Value = 1e300;
+                package.Save();
+            }
 
             Assert.Null(ExcelImporter.Import(_fileName));
         }
