@@ -69,6 +69,7 @@ namespace CellReport.Editor.CodeEditor
                             bool Errors = false;
                             document.Validate(schemas, (o, eventArgs) =>
                             {
+                              Errors = true;
                               EditorModel.CodeErrors.Add(new SchemaError()
                                 {
                                     Message = eventArgs.Message,
@@ -352,7 +353,7 @@ namespace CellReport.Editor.CodeEditor
                             if (!string.IsNullOrWhiteSpace(elementStartPath) && "!--" != elementStartPath && !XmlParser.IsClosingElement(TextEditor.Text, offset - 1, elementStartPath))
                             {
                                 var completionTag = $"</{elementStartPath}>";
-                                if (!TextEditor.Text.Substring(offset, Math.Max(0, Math.Min(completionTag.Length + 50, TextEditor.Text.Length) - offset - 1)).TrimStart().StartsWith(completionTag))
+                                if (!TextEditor.Text.Substring(offset, Math.Max(0, Math.Min(offset + completionTag.Length + 50, TextEditor.Text.Length) - offset)).TrimStart().StartsWith(completionTag))
                                 {
                                     TextEditor.TextArea.Document.Insert(offset, completionTag);
                                     TextEditor.CaretOffset = offset;

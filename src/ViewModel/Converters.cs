@@ -31,11 +31,11 @@ namespace CellReport.Editor.ViewModel
             }
             else if (cell.Content != null)
             {
-                // The new content is added before the old one, so it comes first in the collection
-                // that then replaces the cell's content.
+                // The new content is added after the old one, as in a collection, and the
+                // collection then replaces the cell's content.
                 CollectionContent col = new CollectionContent(EditorModel.State.Manager, 2);
-                col.Add(content);
                 col.Add(cell.Content);
+                col.Add(content);
                 cell.Content = col;
             }
             else

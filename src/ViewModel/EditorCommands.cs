@@ -258,7 +258,7 @@ namespace CellReport.Editor.ViewModel
                 {
                     EditorModel.State.Presenter.CurrentCell = new CellLocation()
                     {
-                        Row = EditorModel.State.Presenter.CurrentCell.Row - 1,
+                        Row = EditorModel.State.Presenter.Manager.RowsCount - 1,
                         Column = EditorModel.State.Presenter.CurrentCell.Column
                     };
                 }
@@ -291,7 +291,7 @@ namespace CellReport.Editor.ViewModel
                     EditorModel.State.Presenter.CurrentCell = new CellLocation()
                     {
                         Row = EditorModel.State.Presenter.CurrentCell.Row,
-                        Column = EditorModel.State.Presenter.CurrentCell.Column - 1
+                        Column = EditorModel.State.Presenter.Manager.ColumnsCount - 1
                     };
                 
                 }
@@ -671,6 +671,8 @@ namespace CellReport.Editor.ViewModel
                             break;
                         }
 
+                        if (start == 0)
+                            return;
                         var startLine = EditorModel.Editor.Document.GetLineByNumber(start);
                         var endLine = EditorModel.Editor.Document.GetLineByNumber(end);
 
