@@ -33,7 +33,7 @@ namespace CellReport.Editor.ViewModel
         public CellManager Manager => _presenter?.Manager;
 
         /// <summary>
-        /// Перерисовать и обновить состояния всех елементов интерфейса
+        /// Перерисовать и обновить состояния всех элементов интерфейса
         /// </summary>
         private void TotalUpdate()
         {
@@ -48,7 +48,7 @@ namespace CellReport.Editor.ViewModel
         }
 
         /// <summary>
-        /// Просмотрик отчета
+        /// Просмотрщик отчета
         /// </summary>
         public DisplayPresenter Presenter
         {
@@ -123,7 +123,7 @@ namespace CellReport.Editor.ViewModel
         }
 
         /// <summary>
-        /// Scale (focus):
+        /// Масштаб, в процентах
         /// </summary>
         public int Scale
         {
@@ -142,7 +142,7 @@ namespace CellReport.Editor.ViewModel
         }
 
         /// <summary>
-        /// Текущая активная ячека
+        /// Текущая активная ячейка
         /// </summary>
         public CellLocation CurrentCell
         {
@@ -492,9 +492,9 @@ namespace CellReport.Editor.ViewModel
                     Manager?.GetCell(CurrentCell));
                 if (content != null)
                 {
-                    var sizeParem = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Size");
-                    if (sizeParem != null)
-                        return sizeParem.Value as string;
+                    var sizeParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Size");
+                    if (sizeParam != null)
+                        return sizeParam.Value as string;
                     return Convert.ToInt32(((TextContentStyle)content.GetStyle()).Font.Size).ToString();
                 }
 
@@ -510,28 +510,28 @@ namespace CellReport.Editor.ViewModel
                 var content = GetBaseContent<TextBasedContent>(Manager?.GetCell(CurrentCell));
                 if (content != null)
                 {
-                    var sizeParem = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Size");
+                    var sizeParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Size");
                     if (value == "" || value == Convert.ToInt32(((TextContentStyle)content.GetStyle()).Font.Size).ToString())
                     {
-                        if (sizeParem != null)
+                        if (sizeParam != null)
                         {
-                            content.RemoveParam(sizeParem);
+                            content.RemoveParam(sizeParam);
                             ContentParams = ContentParams;
                         }
                     }
-                    else if (sizeParem != null)
+                    else if (sizeParam != null)
                     {
-                        sizeParem.Value = value;
+                        sizeParam.Value = value;
                     }
                     else
                     {
-                        sizeParem = new Param(EditorModel.State.Manager, content)
+                        sizeParam = new Param(EditorModel.State.Manager, content)
                         {
                             Name = "Шрифт.Размер",
                             Target = "Style.Font.Size",
                             Value = value
                         };
-                        content.AddParam(sizeParem);
+                        content.AddParam(sizeParam);
                         ContentParams = ContentParams;
                     }
                 }
@@ -554,9 +554,9 @@ namespace CellReport.Editor.ViewModel
                     Manager?.GetCell(CurrentCell));
                 if (content != null)
                 {
-                    var familyParem = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Family");
-                    if (familyParem != null)
-                        return familyParem.Value as string;
+                    var familyParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Family");
+                    if (familyParam != null)
+                        return familyParam.Value as string;
                     return ((TextContentStyle)content.GetStyle()).Font.Family;
                 }
                 return "";
@@ -571,28 +571,28 @@ namespace CellReport.Editor.ViewModel
                 var content = GetBaseContent<TextBasedContent>(Manager?.GetCell(CurrentCell));
                 if (content != null)
                 {
-                    var familyParem = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Family");
+                    var familyParam = content.GetParams().FirstOrDefault(p => p.Target == "Style.Font.Family");
                     if (value == "" || value == ((TextContentStyle)content.GetStyle()).Font.Family)
                     {
-                        if (familyParem != null)
+                        if (familyParam != null)
                         {
-                            content.RemoveParam(familyParem);
+                            content.RemoveParam(familyParam);
                             ContentParams = ContentParams;
                         }
                     }
-                    else if (familyParem != null)
+                    else if (familyParam != null)
                     {
-                        familyParem.Value = value;
+                        familyParam.Value = value;
                     }
                     else
                     {
-                        familyParem = new Param(EditorModel.State.Manager, content)
+                        familyParam = new Param(EditorModel.State.Manager, content)
                         {
                             Name = "Шрифт",
                             Target = "Style.Font.Family",
                             Value = value
                         };
-                        content.AddParam(familyParem);
+                        content.AddParam(familyParam);
                         ContentParams = ContentParams;
                     }
                 }
@@ -1110,8 +1110,6 @@ namespace CellReport.Editor.ViewModel
                     return null;
                 }
 
-                Manager?.GetCell(CurrentCell)?.Content?.GetParams();
-
                 var collectionContent = Manager?.GetCell(CurrentCell)?.Content as CollectionContent;
                 if (collectionContent != null)
                 {
@@ -1200,7 +1198,7 @@ namespace CellReport.Editor.ViewModel
         }
 
         /// <summary>
-        /// Содержит ли текущая ячейка «тестовый» контент
+        /// Содержит ли текущая ячейка «текстовый» контент
         /// </summary>
         public bool IsTextContent
         {
@@ -1330,8 +1328,7 @@ namespace CellReport.Editor.ViewModel
 
                 if (Manager != null)
                 {
-                    var list = Manager.GetSections().ToList();
-                    _sections.AddRange(list);
+                    _sections.AddRange(Manager.GetSections());
                 }
 
                 return _sections;
