@@ -31,7 +31,7 @@ namespace CellReport.Editor.CodeEditor
 
         public static List<XsdElementInformation> XsdInformation { get; set; }
         public static DispatcherTimer ErrorsFoundTimer;
-        public static CellReport.Core.CellManager TempManager;
+        public static CellManager TempManager;
         public static void ApplyTo(TextEditor textEditor)
         {
             TempManager = null;
@@ -40,7 +40,7 @@ namespace CellReport.Editor.CodeEditor
             TextEditor.Options.HighlightCurrentLine = true;
             TextEditor.Options.IndentationSize = 2;
  
-            string xsdFileName = $@"{System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Schema.xsd")}";
+            string xsdFileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Schema.xsd");
 
             XmlSchemaSet schemas = new XmlSchemaSet();
             schemas.Add("", XmlReader.Create(new StringReader(File.ReadAllText(xsdFileName))));
@@ -66,10 +66,10 @@ namespace CellReport.Editor.CodeEditor
                         try
                         {
                             XDocument document = XDocument.Parse(TextEditor.Text, LoadOptions.SetLineInfo);
-                            bool Errors = false;
+                            bool hasErrors = false;
                             document.Validate(schemas, (o, eventArgs) =>
                             {
-                              Errors = true;
+                              hasErrors = true;
                               EditorModel.CodeErrors.Add(new SchemaError()
                                 {
                                     Message = eventArgs.Message,
@@ -77,7 +77,7 @@ namespace CellReport.Editor.CodeEditor
                                       LinePosition = eventArgs.Exception.LinePosition
                                 });
                             });
-                            if(!Errors) 
+                            if(!hasErrors) 
                             {
                                 CellTemplate tempTemplate = new CellTemplate();
                                 tempTemplate.LoadFromXml(TextEditor.Text);
@@ -103,7 +103,7 @@ namespace CellReport.Editor.CodeEditor
 
         private static void TextAreaOnKeyDown(object sender, KeyEventArgs e)
         {
-            var Manager = TempManager??EditorModel.State.Manager;
+            var manager = TempManager??EditorModel.State.Manager;
             if (e.Key == Key.Space && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
                 e.Handled = true;
@@ -130,11 +130,11 @@ namespace CellReport.Editor.CodeEditor
                                 switch (elementName)
                                 {
                                     case "Cell":
-                                        InvokeCompletionWindow(Manager.GetStyles().OfType<CellStyle>().Select((s) => new Tuple<string, string>(s.ID, string.Empty)).ToList(), XmlCompletionDataType.AttributeValue);
+                                        InvokeCompletionWindow(manager.GetStyles().OfType<CellStyle>().Select((s) => new Tuple<string, string>(s.ID, string.Empty)).ToList(), XmlCompletionDataType.AttributeValue);
                                         break;
                                     case "TextContent":
                                         InvokeCompletionWindow(
-                                            Manager.GetStyles()
+                                            manager.GetStyles()
                                                     .OfType<TextContentStyle>()
                                                     .Where(s => s.GetType() == typeof(TextContentStyle))
                                                     .Select(s => new Tuple<string, string>(s.ID, s.Font.Family))
@@ -142,7 +142,7 @@ namespace CellReport.Editor.CodeEditor
                                         break;
                                     case "DecimalContent":
                                         InvokeCompletionWindow(
-                                            Manager.GetStyles()
+                                            manager.GetStyles()
                                                     .OfType<DecimalContentStyle>()
                                                     .Select(s => new Tuple<string, string>(s.ID, s.Font.Family))
                                                     .ToList(), XmlCompletionDataType.AttributeValue);
@@ -150,7 +150,7 @@ namespace CellReport.Editor.CodeEditor
                                     case "DateTimeContent":
 
                                         InvokeCompletionWindow(
-                                            Manager.GetStyles()
+                                            manager.GetStyles()
                                                     .OfType<DateTimeContentStyle>()
                                                     .Select(s => new Tuple<string, string>(s.ID, s.Font.Family))
                                                     .ToList(), XmlCompletionDataType.AttributeValue);
@@ -331,7 +331,7 @@ namespace CellReport.Editor.CodeEditor
                             case "Expression":
                                 if (elementName == "Param")
                                 {
-                                    InvokeCompletionWindow(Manager.GetExpressions().Select(x => new Tuple<string, string>(x.ID, x.GetType().Name)).ToList(), XmlCompletionDataType.AttributeValue);
+                                    InvokeCompletionWindow(manager.GetExpressions().Select(x => new Tuple<string, string>(x.ID, x.GetType().Name)).ToList(), XmlCompletionDataType.AttributeValue);
                                 }
                                 break;
                         }
