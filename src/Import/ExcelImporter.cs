@@ -42,8 +42,8 @@ namespace CellReport.Editor.Import
                         manager.Properties.DocumentName = workSheet.Name;
                         // EPPlus numbers rows and columns from 1 while the manager indexes from 0,
                         // hence the +1 in every workbook lookup.
-                        for (int h = 0; h < manager.ColumnsCount; h++)
-                            manager.SetColumnWidth(h, FromExcelUnit(workSheet.Column(h + 1).Width));
+                        for (int c = 0; c < manager.ColumnsCount; c++)
+                            manager.SetColumnWidth(c, FromExcelUnit(workSheet.Column(c + 1).Width));
                         // Workbook row heights are in points and are converted to pixels for the
                         // manager.
                         for (int r = 0; r < manager.RowsCount; r++)
@@ -74,7 +74,7 @@ namespace CellReport.Editor.Import
 
         /// <summary>
         /// Converts the workbook cell into content and styles at (rowIndex, colIndex). A manager
-        /// cell is created only when there is content, a merge anchor or a StyleID other than 1, so
+        /// cell is created only when there is content, a merge anchor or a StyleID other than 0, so
         /// other positions stay without a cell. Cells inside a merged area that are not its
         /// top-left corner return early and get no border style.
         /// </summary>
@@ -132,7 +132,7 @@ namespace CellReport.Editor.Import
                 {
                     TextContent content = new TextContent(manager)
                     {
-                        Text = excelCell.Text.ToString()
+                        Text = excelCell.Text
                     };
                     cell = manager.CreateCell(rowIndex, colIndex);
                     cell.Content = content;
@@ -152,17 +152,17 @@ namespace CellReport.Editor.Import
             // bounds.
             if (excelCell.Merge)
             {
-                int k = 0;
-                int j = 0;
+                int colSpan = 0;
+                int rowSpan = 0;
                 ExcelAddress cellAddress = new ExcelAddress(excelCell.Address);
-                var f = from c in workSheet.MergedCells
+                var mergedAreas = from c in workSheet.MergedCells
                         let addr = new ExcelAddress(c)
                         where cellAddress.Start.Row >= addr.Start.Row && cellAddress.End.Row <= addr.End.Row &&
                                 cellAddress.Start.Column >= addr.Start.Column && cellAddress.End.Column <= addr.End.Column
                         select addr;
-                if (f.Any())
+                if (mergedAreas.Any())
                 {
-                    ExcelAddress addr = f.First();
+                    ExcelAddress addr = mergedAreas.First();
                     // Only the top-left cell of the area carries the span, and the span counts the
                     // extra cells beyond the first. Area B2:D3 gives ColSpan 2 and RowSpan 1. A
                     // single-column or single-row area leaves that count at 0.
@@ -170,18 +170,18 @@ namespace CellReport.Editor.Import
                     {
                         if (addr.Start.Column != addr.End.Column)
                         {
-                            k += addr.End.Column - addr.Start.Column;
+                            colSpan += addr.End.Column - addr.Start.Column;
                         }
                         if (addr.Start.Row != addr.End.Row)
                         {
-                            j += addr.End.Row - addr.Start.Row;
+                            rowSpan += addr.End.Row - addr.Start.Row;
                         }
                         if (cell == null)
                             cell = manager.CreateCell(rowIndex, colIndex);
                         cell.Span = new CellSpan()
                         {
-                            RowSpan = j,
-                            ColSpan = k
+                            RowSpan = rowSpan,
+                            ColSpan = colSpan
                         };
                     }
                     else return;
@@ -208,11 +208,10 @@ namespace CellReport.Editor.Import
                         borders[2] = GetBorder(excelCell.Style.Border.Right);
                     if (excelCell.Style.Border.Bottom.Style != OfficeOpenXml.Style.ExcelBorderStyle.None)
                         borders[3] = GetBorder(excelCell.Style.Border.Bottom);
-                    Borders brds = 
-     new Borders(borders[0], borders[1], borders[2], borders[3]);
+                    Borders cellBorders = new Borders(borders[0], borders[1], borders[2], borders[3]);
                     // Every cell style gets a transparent background and zero padding, so workbook
                     // fill colours are not carried over.
-                    style = new CellStyle("Transparent", brds, new Paddings(0));
+                    style = new CellStyle("Transparent", cellBorders, new Paddings(0));
                     style.ID = excelCell.StyleName + excelCell.StyleID.ToString();
                     manager.AddStyle(style);
                     // Cached by StyleID so later cells with the same workbook style reuse this
