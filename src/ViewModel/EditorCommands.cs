@@ -56,10 +56,10 @@ namespace CellReport.Editor.ViewModel
             if (openDialog.ShowDialog() == true)
             {
                 EditorModel.DesignerTab.IsSelected = true;
-                var tpl = new CellTemplate();
-                tpl.Load(openDialog.FileName);
+                var template = new CellTemplate();
+                template.Load(openDialog.FileName);
                 EditorModel.State.FileName = openDialog.FileName;
-                ApplyReport(tpl.Manager);
+                ApplyReport(template.Manager);
             }
         });
 
@@ -596,7 +596,7 @@ namespace CellReport.Editor.ViewModel
                 EditorModel.State.CurrentCell = EditorModel.State.CurrentCell;
                 EditorModel.State.EndUpdate();
             },
-            () => IsDefaultEnabled()
+            IsDefaultEnabled
             );
 
         public static DelegateCommand Find => GetCommand("Find", () =>
@@ -631,7 +631,7 @@ namespace CellReport.Editor.ViewModel
                     SwitchEditorToCodeMode();
                     Task.Delay(500).ContinueWith(_ =>
                     {
-                        var cur = 0;
+                        var lineIndex = 0;
                         var target = EditorModel.State.Presenter.CurrentCell.Row;
                         var currentRow = -1;
                         var lines = EditorModel.Editor.Text.Split('\n');
@@ -639,11 +639,11 @@ namespace CellReport.Editor.ViewModel
                         var end = 0;
                         foreach (var line in lines)
                         {
-                            var l = line.Replace("\r", "");
-                            if (l.Contains("<Row") && currentRow != target && start == 0)
+                            var lineText = line.Replace("\r", "");
+                            if (lineText.Contains("<Row") && currentRow != target && start == 0)
                             {
                                 currentRow++;
-                                var row = XElement.Parse(l.EndsWith("/>") ? l : l + "</Row>");
+                                var row = XElement.Parse(lineText.EndsWith("/>") ? lineText : lineText + "</Row>");
                                 if (row.Attribute("Index") != null)
                                 {
                                     currentRow = Convert.ToInt32(row.Attribute("Index").Value);
@@ -652,22 +652,22 @@ namespace CellReport.Editor.ViewModel
 
                             if (currentRow == target && start == 0)
                             {
-                                start = cur + 1;
+                                start = lineIndex + 1;
                             }
 
-                            if (!l.Contains("</Row") && (!l.Contains("<Row") || !l.EndsWith("/>")))
+                            if (!lineText.Contains("</Row") && (!lineText.Contains("<Row") || !lineText.EndsWith("/>")))
                             {
-                                cur++;
+                                lineIndex++;
                                 continue;
                             }
 
                             if (start == 0)
                             {
-                                cur++;
+                                lineIndex++;
                                 continue;
                             }
                            
-                            end = cur + 1;
+                            end = lineIndex + 1;
                             break;
                         }
 
@@ -691,13 +691,13 @@ namespace CellReport.Editor.ViewModel
         {
             if (EditorModel.State.Presenter == null) return;
 
-            var tpl = new CellTemplate(EditorModel.State.Manager);
-            var str = new MemoryStream();
+            var template = new CellTemplate(EditorModel.State.Manager);
+            var stream = new MemoryStream();
 
-            tpl.Save(str, TemplateType.Default);
-            str.Position = 0;
+            template.Save(stream, TemplateType.Default);
+            stream.Position = 0;
 
-            EditorModel.Editor.Text = new StreamReader(str).ReadToEnd();
+            EditorModel.Editor.Text = new StreamReader(stream).ReadToEnd();
         }
 
         public static void SwitchEditorToDesignMode()
@@ -707,18 +707,18 @@ namespace CellReport.Editor.ViewModel
             try
             {
                 EditorModel.State.AddCurrentState();
-                var tpl = new CellTemplate();
+                var template = new CellTemplate();
 
-                tpl.LoadFromXml(EditorModel.Editor.Text);
+                template.LoadFromXml(EditorModel.Editor.Text);
                 var location = EditorModel.State.Presenter?.CurrentCell;
                 foreach (var resource in EditorModel.State.Manager.GetResourceNames())
                 {
-                    tpl.Manager.AddResource(resource, EditorModel.State.Manager.GetResource(resource));
+                    template.Manager.AddResource(resource, EditorModel.State.Manager.GetResource(resource));
                 }
                 if (location != null)
-                    ApplyReport(tpl.Manager, location.Value);
+                    ApplyReport(template.Manager, location.Value);
                 else
-                    ApplyReport(tpl.Manager);
+                    ApplyReport(template.Manager);
             }
             catch (Exception)
             {
