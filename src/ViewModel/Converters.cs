@@ -22,9 +22,9 @@ namespace CellReport.Editor.ViewModel
         /// into a new collection with the addition, and an empty cell takes the content directly.
         /// When GetCell returns null, the cell is created through the manager first.
         /// </summary>
-        public static void AddContent(Core.Contents.BaseContent content)
+        public static void AddContent(BaseContent content)
         {
-            CellReport.Core.Cell cell = EditorModel.State.Manager.GetCell(EditorModel.State.CurrentCell) ?? EditorModel.State.Manager.CreateCell(EditorModel.State.CurrentCell);
+            Cell cell = EditorModel.State.Manager.GetCell(EditorModel.State.CurrentCell) ?? EditorModel.State.Manager.CreateCell(EditorModel.State.CurrentCell);
             if (cell.Content is CollectionContent collection)
             {
                 collection.Add(content);
@@ -52,7 +52,7 @@ namespace CellReport.Editor.ViewModel
         {
             // A missing or unrecognised parameter falls to the default case, which treats the
             // value as millimeters.
-            switch ((parameter as string))
+            switch (parameter as string)
             {
                 case "VAlign":
                     if (value == null) return null;
@@ -136,7 +136,7 @@ namespace CellReport.Editor.ViewModel
             // under the current thread culture. Any other parameter, or a value that is not a
             // DecimalContentStyle, gives null.
             if (!(value is DecimalContentStyle style)) return null;
-            switch (parameter != null ? parameter.ToString() : null)
+            switch (parameter?.ToString())
             {
                 case "Positive":
                     return 1234.12345m.ToString(style.Format);
