@@ -269,7 +269,7 @@ namespace CellReport.Editor
                 CellLocation end = presenter.GetEndSelection();
 
                 Cell[][] cells = new Cell[end.Row - start.Row + 1][];
-                Dictionary<Cell, bool> isSameCell = new Dictionary<Cell, bool>();
+                Dictionary<Cell, bool> copiedCells = new Dictionary<Cell, bool>();
 
                 for(int i = start.Row; i <= end.Row; i++)
                 {
@@ -277,10 +277,10 @@ namespace CellReport.Editor
                     for(int j = start.Column; j <= end.Column; j++)
                     {
                         Cell c = presenter.Manager.GetCell(i, j);
-                        if(c != null && !isSameCell.ContainsKey(c))
+                        if(c != null && !copiedCells.ContainsKey(c))
                         {
                             cells[i - start.Row][j - start.Column] = c;
-                            isSameCell.Add(c, true);
+                            copiedCells.Add(c, true);
                         }
                     }
                 }
@@ -307,7 +307,7 @@ namespace CellReport.Editor
                 CellLocation end = presenter.GetEndSelection();
 
                 Cell[][] cells = new Cell[end.Row - start.Row + 1][];
-                Dictionary<Cell, bool> isSameCell = new Dictionary<Cell, bool>();
+                Dictionary<Cell, bool> copiedCells = new Dictionary<Cell, bool>();
 
                 for (int i = start.Row; i <= end.Row; i++)
                 {
@@ -315,10 +315,10 @@ namespace CellReport.Editor
                     for (int j = start.Column; j <= end.Column; j++)
                     {
                         Cell c = presenter.Manager.GetCell(i, j);
-                        if (c != null && !isSameCell.ContainsKey(c))
+                        if (c != null && !copiedCells.ContainsKey(c))
                         {
                             cells[i - start.Row][j - start.Column] = c;
-                            isSameCell.Add(c, true);
+                            copiedCells.Add(c, true);
                         }
                     }
                 }
